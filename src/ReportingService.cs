@@ -4,11 +4,8 @@ using System.IO;
 using System.Linq;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
-using Brimerel.MIP.Platform.Domain.Exceptions;
 using Brimerel.MIP.Reader.Domain;
-using Brimerel.MIP.Reader.Domain.Exceptions;
 using Brimerel.MIP.Reader.Domain.Resources;
-using Brimerel.MIP.Reader.Domain.Utils;
 using File = System.IO.File;
 
 namespace Brimerel.MIP.Reader.ApplicationServices

@@ -144,7 +144,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices.ResultSummary
             }
             else
             {
-                row[field] = new SummaryCell(double.NaN, double.NaN, new SummaryCellStyle());
+                row[field] = new SummaryCell(_valueFormatter.Format(double.NaN, StepType.DoseResponse), double.NaN, new SummaryCellStyle());
             }
         }
 

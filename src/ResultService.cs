@@ -38,7 +38,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices
         {
             // The last argument sets callerIsReport to false so progress events are forwarded to
             // subscribers of this service.
-            var resultHandler = this.HandleResults(session, requesterId, forceFullRecalc, bypassActualCalculation, false);
+            var resultHandler = this.HandleResults(session, requesterId, forceFullRecalc, bypassActualCalculation: bypassActualCalculation, callerIsReport: false);
             if (resultHandler == null)
             {
                 return new RecalculateResponse { Requester = requesterId };

@@ -57,26 +57,35 @@ namespace Brimerel.MIP.Reader.ApplicationServices.ResultSummary
             switch (columnType)
             {
                 case ColumnType.Plate:
+                case ColumnType.PlateId:
                     return PlatformResources.SummaryColumnPlate;
                 case ColumnType.Well:
+                case ColumnType.WellPosition:
                     return PlatformResources.SummaryColumnWell;
                 case ColumnType.Group:
                     return PlatformResources.SummaryColumnGroup;
                 case ColumnType.Sample:
+                case ColumnType.SampleId:
+                case ColumnType.Aliquot:
                     return PlatformResources.SummaryColumnSample;
                 case ColumnType.Rule:
                     return PlatformResources.SummaryColumnRule;
                 case ColumnType.PassedText:
                     return PlatformResources.SummaryColumnPassedText;
                 case ColumnType.Concentration:
+                case ColumnType.CTAmount:
                     return PlatformResources.SummaryColumnConcentration;
                 case ColumnType.AverageSignal:
+                case ColumnType.CTAverage:
                     return PlatformResources.SummaryColumnAverageSignal;
                 case ColumnType.CV:
+                case ColumnType.CTRSD:
                     return PlatformResources.SummaryColumnCV;
                 case ColumnType.FittedSignal:
+                case ColumnType.CTFittedValue:
                     return PlatformResources.SummaryColumnFittedSignal;
                 case ColumnType.Residual:
+                case ColumnType.CTResidual:
                     return PlatformResources.SummaryColumnResidual;
                 default:
                     return string.Empty;
@@ -121,8 +130,10 @@ namespace Brimerel.MIP.Reader.ApplicationServices.ResultSummary
             switch (columnType)
             {
                 case ColumnType.Plate:
+                case ColumnType.PlateId:
                     return result.Plate == null ? string.Empty : result.Plate.Name;
                 case ColumnType.Well:
+                case ColumnType.WellPosition:
                     return GetWellDescription(result);
                 case ColumnType.Group:
                     // A result row can belong to several sample groups, so the label is the name
@@ -130,6 +141,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices.ResultSummary
                     // an empty string, but a null sampleGroup argument throws here.
                     return (result.SampleGroups != null && result.SampleGroups.Any(x => x.Id == sampleGroup.Id)) ? result.SampleGroups.First(x => x.Id == sampleGroup.Id).Name : string.Empty;
                 case ColumnType.Sample:
+                case ColumnType.SampleId:
                     return result.Sample == null ? string.Empty : result.Sample.Name;
                 default:
                     return string.Empty;

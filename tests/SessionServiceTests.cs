@@ -104,6 +104,15 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenRefusesAnEntryThatDoesNotMatchItsHash()
+        {
+            var path = SaveNew();
+            var zip = new C1.C1Zip.C1ZipFile(path);
+            zip.Entries.Add("Session.xml", zip.Entries.Read("Session.xml").Concat(new byte[] { 32 }).ToArray());
+            Assert.Throws<InvalidDataException>(() => _service.GetFullSessionData(path));
+        }
+
+        [Fact]
         public void SaveAsRefusesAnEmptyOrExistingPathAndWritesACopy()
         {
             var path = SaveNew();

@@ -133,6 +133,26 @@ namespace Tests
             Assert.Equal(_test.StandardCurve.Id, response.Requester);
         }
 
+        [Fact]
+        public void SelectiveRecalculationOfAMeanStepFallsBackToFullWhenAStepReadsIt()
+        {
+            var mean = _test.AddResultStep(new BasicCalculationStep { Name = "Mean", Type = StepType.Mean, DataSourceA = _test.Measurement });
+            var kid = _test.AddResultStep(new QualityControlStep { Name = "Mean QC", Type = StepType.QualityControl }, mean);
+            var ready = new List<Step>();
+            _service.CalculationReady += (s, node) => ready.Add(((ResultTreeNode)node).Step);
+
+            _service.RecalculateResults(_test.Session);
+            ready.Clear();
+            _service.RecalculateResults(_test.Session, mean.Id, forceFullRecalc: false);
+            Assert.Equal(new Step[] { kid }, ready);
+
+            _test.AddResultStep(new BasicCalculationStep { Name = "Ratio", Type = StepType.ResultStep, DataSourceA = mean });
+            _service.RecalculateResults(_test.Session);
+            ready.Clear();
+            _service.RecalculateResults(_test.Session, mean.Id, forceFullRecalc: false);
+            Assert.Equal(new Step[] { _test.Measurement, _test.StandardCurve, _test.DoseResponse, _test.QualityControl, kid }, ready);
+        }
+
         private (ResultStep blank, BasicCalculationStep mean, ResultStep kid) AddMeanStructure()
         {
             var blank = _test.AddResultStep(new ResultStep { Name = "Blank", Type = StepType.ResultStep });

@@ -36,7 +36,7 @@ namespace Brimerel.MIP.Reader.ResultDataStructures
         public Step TraverseTree(Func<ResultTreeNode, Step> match)
         {
             Step found = null;
-            TraverseTree(n => found = found ?? match(n));
+            TraverseTree((Action<ResultTreeNode>)(n => found = found ?? match(n)));
             return found;
         }
     }

@@ -69,6 +69,9 @@ namespace Tests
         {
             var path = SaveNew();
             var loaded = _service.GetFullSessionData(path, includeResults: true);
+            var created = loaded.Results.Single(r => r.Disabled);
+            Assert.Equal(_test.Session.Results.Single(r => r.Disabled).Id, created.Id);
+            Assert.True(_service.SetResultDisable(loaded, new List<Guid> { created.Id }, false));
             Assert.True(_service.SetResultDisable(loaded, new List<Guid> { loaded.Results[0].Id }, true));
             loaded.Name = "renamed";
 
@@ -76,8 +79,11 @@ namespace Tests
 
             var reopened = _service.GetFullSessionData(path, includeResults: true);
             Assert.Equal("renamed", reopened.Name);
-            Assert.True(reopened.Results[0].Disabled);
-            Assert.Equal(_test.Session.Results.Count(r => r.Disabled) + 1, reopened.Results.Count(r => r.Disabled));
+            Assert.Equal(new[] { loaded.Results[0].Id }, reopened.Results.Where(r => r.Disabled).Select(r => r.Id));
+
+            Assert.True(_service.SetResultDisable(reopened, new List<Guid> { reopened.Results[0].Id }, false));
+            Assert.True(_service.SubmitSession(reopened, "none disabled").Success);
+            Assert.DoesNotContain(_service.GetFullSessionData(path, includeResults: true).Results, r => r.Disabled);
         }
 
         [Fact]

@@ -67,8 +67,8 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
         }
 
         /// <summary>
-        /// Writes the results and the run log, one entry per step, and lists the entries in the
-        /// container.
+        /// Writes the results and the run log, one entry per step, and the disabled results'
+        /// indexes, and lists the entries in the container.
         /// </summary>
         public static void AddResultsAndLogs2SessionZip(this Session session, C1ZipFile zipFile, SessionContainer container)
         {
@@ -77,6 +77,9 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
                 container.ResultEntries[results.ToList().DcSaveToZipFile(zipFile, SessionContainer.ResultEntryName(results.Key), knownTypes)] = results.Key;
             foreach (var logs in (session.ExecutionLogs ?? new List<ExecutionLog>()).GroupBy(l => l.StepId))
                 container.LogEntries[logs.ToList().DcSaveToZipFile(zipFile, SessionContainer.LogEntryName(logs.Key), knownTypes)] = logs.Key;
+            var disabled = session.Results.Where(r => r.Disabled).Select(r => r.ResultIndex).ToList();
+            if (disabled.Any())
+                container.DisabledHash = disabled.DcSaveToZipFile(zipFile, "Disableds.data");
         }
 
         /// <summary>Records the checksum of the whole file in the session.</summary>
@@ -203,9 +206,9 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
             if (includeResults)
             {
                 session.Results = container.ResultEntryList.SelectMany(e => Read<List<Result>>(read, SessionContainer.ResultEntryName(e.Value), knownTypes, e.Key)).ToList();
-                var disabled = Read<List<ulong>>(read, "Disableds.data", null, container.DisabledHash);
-                if (disabled != null)
-                    session.Results.ForEach(r => r.Disabled = disabled.Contains(r.ResultIndex));
+                // Disableds.data is the one record of the disabled results; without it none is.
+                var disabled = Read<List<ulong>>(read, "Disableds.data", null, container.DisabledHash) ?? new List<ulong>();
+                session.Results.ForEach(r => r.Disabled = disabled.Contains(r.ResultIndex));
             }
             if (includeRunLog)
                 session.ExecutionLogs = container.LogEntryList.SelectMany(e => Read<List<ExecutionLog>>(read, SessionContainer.LogEntryName(e.Value), knownTypes, e.Key)).OrderBy(l => l.EntryTime).ToList();

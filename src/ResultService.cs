@@ -31,7 +31,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices
         {
             // Report path: no requester and no forced rebuild, so an existing handler for the same
             // protocol is reused and recalculated without forwarding events.
-            return this.HandleResults(session, forceFullRecalc: false, callerIsReport: true).ResultTree;
+            return this.HandleResults(session, forceFullRecalc: false, callerIsReport: true)?.ResultTree;
         }
 
         public RecalculateResponse RecalculateResults(Session session, Guid requesterId = new Guid(), bool forceFullRecalc = true, bool bypassActualCalculation = false)

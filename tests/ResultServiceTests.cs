@@ -131,6 +131,7 @@ namespace Tests
             var response = _service.RecalculateResults(_test.Session, _test.StandardCurve.Id);
             Assert.Null(response.ResultTree);
             Assert.Equal(_test.StandardCurve.Id, response.Requester);
+            Assert.Empty(_service.GetSummary(_test.Session, _service.GetResultForSession(_test.Session)).StepSummaries);
         }
 
         [Fact]

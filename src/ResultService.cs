@@ -69,9 +69,9 @@ namespace Brimerel.MIP.Reader.ApplicationServices
                 {
                     // For a non-root step every root result step is listed together with all of
                     // their downstream steps; kids accumulates across the GetChildren calls.
-                    var results = session.Protocol.ResultSteps.Where(e => e.Parent == null);
-                    stepIds.AddRange(results.Select(e => e.Id));       // add all others
-                    results.ToList().ForEach(s =>
+                    var rootResultSteps = session.Protocol.ResultSteps.Where(e => e.Parent == null);
+                    stepIds.AddRange(rootResultSteps.Select(e => e.Id));       // add all others
+                    rootResultSteps.ToList().ForEach(s =>
                     {
                         session.Protocol.GetChildren((Step)s, kids, parentOfMods: false, traverseDownstream: true);    // get DS steps
                     });
@@ -228,8 +228,8 @@ namespace Brimerel.MIP.Reader.ApplicationServices
 
         private IList<StepSummary> CreateStepSummary(List<ICalculation> calculations, Session session, SummaryValueFormatter valueFormatter)
         {
-            StepSummaryListCreator summaryValueFormatter = new StepSummaryListCreator(valueFormatter);
-            return summaryValueFormatter.CreateStepSummaries(calculations, session);
+            StepSummaryListCreator stepSummaryListCreator = new StepSummaryListCreator(valueFormatter);
+            return stepSummaryListCreator.CreateStepSummaries(calculations, session);
         }
 
         private ResultHandler HandleResults(Session session, Guid requesterId = new Guid(), bool forceFullRecalc = true, bool callerIsReport = false, bool bypassActualCalculation = false)
@@ -387,9 +387,9 @@ namespace Brimerel.MIP.Reader.ApplicationServices
             // The range spans the earliest and latest relative measurement times, for example
             // times 5, 12 and 30 give (5, 30).
             var firstRefNum = results.Min(r => r.RelativeMeasurementTime);
-            var lastFefNum = results.Max(r => r.RelativeMeasurementTime);
+            var lastRefNum = results.Max(r => r.RelativeMeasurementTime);
 
-            return new Tuple<int, int>(firstRefNum, lastFefNum);
+            return new Tuple<int, int>(firstRefNum, lastRefNum);
         }
 
         void ResultHandler_CalculationReady(object sender, ResultTreeNode e)

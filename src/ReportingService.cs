@@ -166,10 +166,8 @@ namespace Brimerel.MIP.Reader.ApplicationServices
             var listSession = new List<Session>();
             listSession.Add(_platformSessionService.GetFullSession(path, false));
             var excelVerificationProvider = _providerCreator.Create<IExcelVerificationProvider>();
-            var result =
-                excelVerificationProvider.ExportResults(listSession, calcResults, uiData, verificationFileStream,
+            return excelVerificationProvider.ExportResults(listSession, calcResults, uiData, verificationFileStream,
                     Authorization.ApplicationVersion == ApplicationVersion.Manager);
-            return result;
         }
 
         /// <summary>

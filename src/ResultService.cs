@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using Brimerel.MIP.Platform.ApplicationServices;
 using Brimerel.MIP.Platform.Domain;
@@ -73,7 +72,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices
                     stepIds.AddRange(rootResultSteps.Select(e => e.Id));       // add all others
                     rootResultSteps.ToList().ForEach(s =>
                     {
-                        session.Protocol.GetChildren((Step)s, kids, parentOfMods: false, traverseDownstream: true);    // get DS steps
+                        session.Protocol.GetChildren(s, kids, parentOfMods: false, traverseDownstream: true);    // get DS steps
                     });
                     stepIds.AddRange(kids.Select(e => e.Id));          // add DS steps
                 }
@@ -269,7 +268,6 @@ namespace Brimerel.MIP.Reader.ApplicationServices
 
             if (!bypassActualCalculation)
             {
-                var sw = Stopwatch.StartNew();
                 // Report callers are not subscribed, so a report run raises no CalculationReady or
                 // CalculationsUpdated events from this service.
                 if (!callerIsReport)
@@ -285,7 +283,6 @@ namespace Brimerel.MIP.Reader.ApplicationServices
                     _resultHandler.CalculationReady -= ResultHandler_CalculationReady;
                     _resultHandler.CalculationsUpdated -= ResultHandler_CalculationsUpdated;
                 }
-                sw.Stop();
             }
 
             return _resultHandler;

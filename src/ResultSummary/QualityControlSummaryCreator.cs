@@ -60,8 +60,7 @@ namespace Brimerel.MIP.Reader.ApplicationServices.ResultSummary
         /// <returns>the columns.</returns>
         private IList<Tuple<string, string>> CreateColumns()
         {
-            var columns = Columns.Select(x => new Tuple<string, string>(x.ToString(), ResultSummaryUtilities.GetLocalizedColumn(x))).ToList();
-            return columns;
+            return Columns.Select(x => new Tuple<string, string>(x.ToString(), ResultSummaryUtilities.GetLocalizedColumn(x))).ToList();
         }
 
         /// <summary>
